@@ -87,7 +87,7 @@ namespace ZalneRix
                 Assert.Equal("FAIL", Result(reply));
                 Assert.Equal("路径超出了允许的目录范围！", Message(reply));
             }
-            Assert.Empty(Directory.GetFiles(m_Host.SrcFile(""), m_Host.Prefix + "*"));
+            Assert.Empty(Directory.GetFiles(m_Host.SrcFile(""), m_Host.Prefix + "out*", SearchOption.AllDirectories));
         }
     }
 }
