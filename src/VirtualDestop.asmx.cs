@@ -381,7 +381,7 @@ namespace ZalneRix
                         codeFile = GetPathInside(selfPath + "\\System", string.Format("{0}\\System\\{1}.js", selfPath, path));
                         cssFile = GetPathInside(selfPath + "\\Themes\\Default", string.Format("{0}\\Themes\\Default\\{1}.css", selfPath, path));
                         WriteFile(file, GetParam(doc.DocumentElement, "Solution"));
-                        string hash = RenderHashJson("CreatedTime", DateTime.Now, "Solution", GetParam(doc.DocumentElement, "Solution"));
+                        string hash = RenderHashJson("CreatedTime", DateTime.UtcNow, "Solution", GetParam(doc.DocumentElement, "Solution"));
                         AppendFile(backFile, hash, ",\r\n");
                         WriteFile(codeFile, GetParam(doc.DocumentElement, "Code"));
                         WriteFile(cssFile, GetParam(doc.DocumentElement, "Css"));
