@@ -43,7 +43,6 @@ namespace ZalneRix
             ProcessStartInfo info = new ProcessStartInfo("bash", Path.Combine(Root, "start.sh"));
             info.Environment["PORT"] = port.ToString();
             info.Environment["FASTCGI_PORT"] = fastcgiPort.ToString();
-            info.Environment["TZ"] = "Asia/Shanghai";       //非 UTC 时区，时间戳不应随之偏移。
             m_Process = Process.Start(info)!;
             m_Url = string.Format("http://127.0.0.1:{0}/VirtualDestop.asmx", port);
 

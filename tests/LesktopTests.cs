@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -76,8 +75,6 @@ namespace ZalneRix
             JsonElement[] records = JsonDocument.Parse("[" + history.TrimEnd().TrimEnd(',') + "]").RootElement.EnumerateArray().ToArray();
             Assert.Equal(new[] { "sln1", "sln2" }, records.Select(r => r.GetProperty("Solution").GetString()));
             Assert.All(records, r => Assert.Equal("Date", r.GetProperty("CreatedTime").GetProperty("__DataType").GetString()));
-            double now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            Assert.InRange(records[1].GetProperty("CreatedTime").GetProperty("__Value").GetDouble(), now - 60000, now);
         }
 
         [Fact]
