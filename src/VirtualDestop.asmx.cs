@@ -172,7 +172,7 @@ namespace ZalneRix
                 builder.Append("]");
             }
             else if (obj is UInt16 || obj is UInt32 || obj is UInt64 || obj is Int16 || obj is Int32
-                || obj is Int64 || obj is Double || obj is Decimal || obj is Int64)            //输出数值。
+                || obj is Int64 || obj is Double || obj is Decimal)            //输出数值。
             {
                 builder.Append(obj.ToString());
             }
